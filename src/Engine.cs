@@ -1,0 +1,75 @@
+using System;
+using System.IO;
+using System.Text.Json;
+using System.Windows;
+using System.Windows.Media.Imaging;
+
+namespace Hangshot;
+
+internal static class Legal
+{
+    public static string Text(string name)
+    {
+        using var stream = typeof(Legal).Assembly.GetManifestResourceStream(name);
+        // A missing resource yields empty text instead of an error, so the licence file is still
+        // written.
+        return stream is null ? "" : new StreamReader(stream).ReadToEnd();
+    }
+
+    public static void Show()
+    {
+        try
+        {
+            var path = Path.Combine(Settings.Folder, "Licenses.txt");
+            // The folder may not exist yet, and WriteAllText does not create it.
+            Directory.CreateDirectory(Settings.Folder);
+            File.WriteAllText(path, Text("LICENSE.txt") + Environment.NewLine + Environment.NewLine + Text("THIRD-PARTY-NOTICES.txt"));
+            Shell.Open(path);
+        }
+        catch (Exception error)
+        {
+            Log.Write("Could not show the licenses: " + error.Message);
+        }
+    }
+}
+
+internal sealed class Pegged
+{
+    static readonly Random Rng = new();
+
+    public string Path { get; }
+    public Guid Id { get; } = Guid.NewGuid();
+
+    // A small random roll, so each image hangs slightly crooked, the way a hurried hand pins it.
+    public double Tilt { get; } = Rng.NextDouble() * 5 - 2.5;
+
+    public BitmapSource Thumb { get; set; }
+
+    // The image's last saved time, taken when it was added.
+    public DateTime Stamp { get; set; }
+
+    // True while the image is sliding down off the board on removal, then it is taken away.
+    public bool Falling { get; set; }
+
+    public bool Hidden { get; set; }
+    public bool IsVideo => Images.IsVideo(Path);
+
+    // True while it flies off the board, the short twirl away when a video starts playing.
+    public bool Flying { get; set; }
+
+    public Pegged(string path, BitmapSource thumb)
+    {
+        Path = path;
+        Thumb = thumb;
+        // Read once here, so later saves of the file do not change Stamp.
+        Stamp = Stamped(path);
+    }
+
+    public static DateTime Stamped(string path)
+    {
+        // Failing to read the time, such as on a malformed path, gives MinValue instead of an
+        // exception.
+        try { return File.GetLastWriteTimeUtc(path); }
+        catch { return DateTime.MinValue; }
+    }
+}
