@@ -37,9 +37,10 @@ internal sealed class TrayMenu : Window
         // and its Closed handler clears the field.
         open?.Close();                        // right-click elsewhere = new menu
         open = new TrayMenu(entries);
+        GrabState.MenuOpen = true;
         // Closed runs after the Close above has finished, so it never clears a newer menu that has
         // not yet been assigned.
-        open.Closed += (_, _) => open = null;
+        open.Closed += (_, _) => { open = null; GrabState.MenuOpen = false; };
         open.ShowAt(at);
     }
 
