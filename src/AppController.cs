@@ -68,12 +68,13 @@ internal sealed class AppController
             if (on) l.Revealed = true;
             w.CatchDrops(on);
         };
-        w.FilesDropped += (paths, slot) =>
+        w.FilesDropped += async (paths, slot) =>
         {
-            foreach (var path in paths)
-                if (Hang(path, null, null, false) is { } id) l.Move(id, Math.Min(slot++, l.Items.Count - 1));
             filesHovering = false;
             w.CatchDrops(false);
+            // Each file hangs at the end and then moves to the slot it was dropped on, in order.
+            foreach (var path in paths)
+                if (await Hang(path, null, null, false) is { } id) l.Move(id, slot++);
         };
 
         tray = new Tray(ShowMenu, OpenSettings);
@@ -99,7 +100,7 @@ internal sealed class AppController
             else w.KeepOnTop();
         });
 
-        Capture.Hang = (path, area, image) => Hang(path, area, image, true);
+        Capture.Hang = (path, area, image) => _ = Hang(path, area, image, true);
         Capture.RecordingChanged += () => tray?.SetRecording(Capture.IsRecording);
         Settings.Changed += Changed;
         SystemEvents.DisplaySettingsChanged += (_, _) => w.Dispatcher.BeginInvoke(() => w.PlaceOnScreen(w.Screen));
@@ -215,36 +216,44 @@ internal sealed class AppController
 
     // A file another tool saved: it flies from the screen or window it matches, if any.
     private void Arrived(string path) =>
-        Hang(path, S.FlyInOff ? null : CaptureArea.Of(path), null, false);
+        _ = Hang(path, S.FlyInOff ? null : CaptureArea.Of(path), null, false);
 
     // Hangs a capture on the line, flying it there from the area it was taken from. The app's
     // own screenshots reach the folder watcher too, and Line.Hang turns the second one away.
-    private Guid? Hang(string path, Native.RECT? area, BitmapSource? image, bool own)
+    private async Task<Guid?> Hang(string path, Native.RECT? area, BitmapSource? image, bool own)
     {
-        if (line is not { } l || window is not { } w) return null;
-        BitmapSource thumb;
-        try { thumb = Images.Thumbnail(path, 480); }
-        catch (Exception e) { Log.Write($"Could not read {path}: {e.Message}"); return null; }
-        if (l.Hang(path, thumb, false, area != null && !S.FlyInOff) is not { } id) return null;
-        if (area is not { } from || S.FlyInOff)
+        try
         {
-            Peek(w.Screen);
+            if (line is not { } l || window is not { } w || await Images.ThumbnailAsync(path, 480) is not { } thumb) return null;
+            bool fly = area != null && !S.FlyInOff;
+            // Another tool's file flies as its full picture, read off the UI thread; a video, or a
+            // recording whose last frame could not be grabbed, flies with its thumbnail.
+            if (fly && image == null && !Images.IsVideo(path)) image = await Task.Run(() => Images.Full(path));
+            if (l.Hang(path, thumb, false, fly) is not { } id) return null;
+            if (area is not { } from || !fly)
+            {
+                Peek(w.Screen);
+                return id;
+            }
+            var screen = Screen.FromPoint(new Native.POINT { X = (from.Left + from.Right) / 2, Y = (from.Top + from.Bottom) / 2 });
+            w.PlaceOnScreen(screen);
+            // With no card on the screen it was taken on (the line is kept on the primary screen,
+            // say), it lands at once instead of flying across.
+            if (l.Find(id) is not { } item || w.Screen?.SameAs(screen) != true || w.CardFrame(id) is not { } to)
+            {
+                l.Land(id);
+                Peek(w.Screen);
+                return id;
+            }
+            CaptureFlight.Fly(image ?? thumb, from, to, item.Tilt, screen, w.CardScale,
+                () => l.Land(id), own && !item.IsVideo, item.IsVideo, () => Peek(screen));
             return id;
         }
-        var screen = Screen.FromPoint(new Native.POINT { X = (from.Left + from.Right) / 2, Y = (from.Top + from.Bottom) / 2 });
-        w.PlaceOnScreen(screen);
-        // With no card on the screen it was taken on (the line is kept on the primary screen,
-        // say), it lands at once instead of flying across.
-        if (l.Find(id) is not { } item || w.Screen?.SameAs(screen) != true || w.CardFrame(id) is not { } to)
+        catch (Exception e)
         {
-            l.Land(id);
-            Peek(w.Screen);
-            return id;
+            Log.Write($"Could not hang {path}: {e.Message}");
+            return null;
         }
-        // A recording whose last frame could not be grabbed flies with its own thumbnail.
-        CaptureFlight.Fly(image ?? (own ? thumb : Images.Full(path) ?? thumb), from, to, item.Tilt, screen, w.CardScale,
-            () => l.Land(id), own && !item.IsVideo, item.IsVideo, () => Peek(screen));
-        return id;
     }
 
     // A capture that arrives shows the line for a few seconds, unless that is turned off or a
