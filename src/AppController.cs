@@ -18,6 +18,7 @@ internal sealed class AppController
     private LineWindow? window;
     private Tray? tray;
     private ClickMonitor? clicks;
+    // Held for as long as the app runs, so the hook's delegate inside it is never collected.
     private ForegroundMonitor? foreground;
     private PrintScreenKey? printScreen;
     private SettingsWindow? settings;
@@ -103,7 +104,9 @@ internal sealed class AppController
         Capture.Hang = (path, area, image) => _ = Hang(path, area, image, true);
         Capture.RecordingChanged += () => tray?.SetRecording(Capture.IsRecording);
         Settings.Changed += Changed;
-        SystemEvents.DisplaySettingsChanged += (_, _) => w.Dispatcher.BeginInvoke(() => w.PlaceOnScreen(w.Screen));
+        // A display added, removed or rescaled: the screen the line was on may be gone, so it is
+        // placed again as at start.
+        SystemEvents.DisplaySettingsChanged += (_, _) => w.Dispatcher.BeginInvoke(() => w.PlaceOnScreen());
         MakeShortcuts();
         MakeWatchers();
 
@@ -283,6 +286,8 @@ internal sealed class AppController
     private void WatchPointer(double dt)
     {
         if (line is not { } l || window is not { } w) return;
+        // Once tucked away, however that came about, the next showing decides anew how it goes.
+        if (!l.Revealed) held = false;
         var p = Native.Cursor();
         var frame = w.FrameInPixels;
         bool onLine = l.Revealed && frame.Contains(p);
