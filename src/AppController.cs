@@ -210,11 +210,18 @@ internal sealed class AppController
     {
         foreach (var watcher in watchers) watcher.Stop();
         watchers.Clear();
-        screenshots = new ScreenshotWatcher(Arrived, () => { }, ScreenshotWatcher.ScreenshotFolder());
+        screenshots = new ScreenshotWatcher(Arrived, Refresh, ScreenshotWatcher.ScreenshotFolder());
         watchers.Add(screenshots);
         foreach (var source in CaptureSources.Detect().Where(s => s.Enabled && s.Exists))
-            watchers.Add(new ScreenshotWatcher(Arrived, () => { }, source.Folder, source.Recursive));
+            watchers.Add(new ScreenshotWatcher(Arrived, Refresh, source.Folder, source.Recursive));
         foreach (var watcher in watchers) watcher.Start();
+    }
+
+    // A watched folder changed: a card whose file was deleted or moved away meanwhile comes down.
+    private void Refresh()
+    {
+        if (line == null) return;
+        foreach (var item in line.Items.Where(i => !i.Falling && !File.Exists(i.Path)).ToList()) line.Drop(item.Id, false);
     }
 
     // A file another tool saved: it flies from the screen or window it matches, if any.
