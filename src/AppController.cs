@@ -79,11 +79,11 @@ internal sealed class AppController
         };
 
         tray = new Tray(ShowMenu, OpenSettings);
-        // A button held anywhere off the line arms the drop strip, so a file dragged from Explorer
-        // to the top edge is caught; letting go disarms it. The line's own clicks are left alone.
+        // A button held anywhere off the shown line arms the drop strip, so a file dragged from
+        // Explorer to the top edge is caught; letting go disarms it. The line's own clicks are left alone.
         clicks = new ClickMonitor(p =>
         {
-            if (stripArmed || w.FrameInPixels.Contains(p)) return;
+            if (stripArmed || (l.Revealed && w.FrameInPixels.Contains(p))) return;
             stripArmed = true;
             w.ShowDropStrip(true);
         });
@@ -212,7 +212,7 @@ internal sealed class AppController
         watchers.Clear();
         screenshots = new ScreenshotWatcher(Arrived, Refresh, ScreenshotWatcher.ScreenshotFolder());
         watchers.Add(screenshots);
-        foreach (var source in CaptureSources.Detect().Where(s => s.Enabled && s.Exists))
+        foreach (var source in CaptureSources.Detect().Where(s => s.Enabled))
             watchers.Add(new ScreenshotWatcher(Arrived, Refresh, source.Folder, source.Recursive));
         foreach (var watcher in watchers) watcher.Start();
     }
@@ -343,7 +343,7 @@ internal sealed class AppController
             new MenuTiles(
                 new MenuAction(TrayMenu.Camera, Loc.L("Screenshot", "Captura", "Capture"), Capture.Screenshot,
                     S.ShortcutText(Settings.ShortcutKind.Screenshot)),
-                new MenuAction(TrayMenu.WholeScreen, Loc.L("Whole screen", "Pantalla completa", "Écran entier"), Capture.ScreenshotWholeScreen,
+                new MenuAction(TrayMenu.WholeScreen, Loc.L("Whole screen", "Pantalla completa", "Écran entier"), () => Later.After(0.25, Capture.ScreenshotWholeScreen),
                     S.ShortcutText(Settings.ShortcutKind.FullScreenshot)),
                 Capture.IsRecording
                     ? new MenuAction(TrayMenu.Stop, Loc.L("Stop", "Detener", "Arrêter"), Capture.Stop,

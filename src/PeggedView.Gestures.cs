@@ -201,13 +201,12 @@ internal sealed partial class PeggedView
         window.CatchDrops(true);
         window.Kick();
         var zones = new SnapZones();
-        var effect = DragDropEffects.None;
         try
         {
             // The ghost is the card at its size on screen, held where the pointer took it.
             ghost = new DragGhost(Item.Thumb, new Size(card.Width * s, card.Height * s), new Point(grab.X * s, grab.Y * s));
             ghost.MoveTo(start);
-            effect = DragDrop.DoDragDrop(card, data, DragDropEffects.Copy | DragDropEffects.Move);
+            DragDrop.DoDragDrop(card, data, DragDropEffects.Copy | DragDropEffects.Move);
         }
         catch (Exception error)
         {
@@ -228,8 +227,8 @@ internal sealed partial class PeggedView
 
         if (zones.Chosen is { } half)
             ViewerWindow.Show(path, half.Screen, half.Left);
-        else if (effect != DragDropEffects.None && !window.FrameInPixels.Contains(Native.Cursor()))
-            Settle(line, id, path, effect.HasFlag(DragDropEffects.Move));
+        else if (!window.FrameInPixels.Contains(Native.Cursor()))
+            Settle(line, id, path, true);
     }
 
     private void Follow()
@@ -240,18 +239,19 @@ internal sealed partial class PeggedView
         if (window.SlotAt(p) is { } slot && slot != line.IndexOf(Item.Id)) line.Move(Item.Id, slot);
     }
 
-    // After a drop outside the line, the file tells what happened. Still at its path: an app took
-    // a copy (or a folder on another drive did), and the card stays. Gone: it was moved into a
-    // folder, where it is kept, or into the Recycle Bin; either way the card leaves the line, with
-    // the crumple for the bin. Explorer can finish a move just after the drag returns, so a move
-    // not seen yet is looked at once more a second later.
+    // After a drop outside the line, the file tells what happened, not the reported effect:
+    // Explorer moving a file itself (same drive, or the Recycle Bin) reports None or Copy. Still at
+    // its path: an app took a copy (or a folder on another drive did), and the card stays. Gone: it
+    // was moved into a folder, where it is kept, or into the Recycle Bin; either way the card leaves
+    // the line, with the crumple for the bin. Explorer can finish a move just after the drag
+    // returns, so a file still there is looked at once more a second later.
     private static void Settle(Line line, Guid id, string path, bool moved)
     {
         if (!File.Exists(path)) line.Drop(id, Recycled(path));
         else if (moved) Later.After(1, () => Settle(line, id, path, false));
     }
 
-    // Explorer reports a drop on the Recycle Bin as a move, as for a folder; the bin tells them
+    // A file gone to the Recycle Bin looks the same as one moved to a folder; the bin tells them
     // apart. Each recycled file leaves a "$I" record in <drive>\$Recycle.Bin\<user's SID> holding
     // the path it came from: UTF-16 after a 24-byte header, plus a 4-byte length from version 2
     // (Windows 10) on.

@@ -228,7 +228,7 @@ internal static class Program
                     // The region is relative to the screen, so it starts at 0,0 and spans the
                     // screen's full bounds.
                     var region = new Native.RECT { Left = 0, Top = 0, Right = screen.Bounds.Width, Bottom = screen.Bounds.Height };
-                    var rec = new ScreenRecorder(screen, region, args[test + 2], true, null);
+                    var rec = new ScreenRecorder(screen, region, Path.GetFullPath(args[test + 2]), true, null);
                     // The duration is parsed with the invariant culture, so "2.5" means two and a
                     // half seconds whatever the system locale is.
                     Later.After(double.Parse(args[test + 1], CultureInfo.InvariantCulture), rec.Stop);

@@ -633,7 +633,7 @@ sealed class SettingsWindow : Window
                 // Only the off flag changes. The previous modifiers and key are written back
                 // unchanged, so they are still stored while the shortcut is off.
                 S.SetShortcut(kind, true, machi, mvk);
-                S.Apply(Settings.Area.None);
+                S.Apply(Settings.Area.HotKey);
                 Finish();
                 return;
             }
@@ -678,7 +678,7 @@ sealed class SettingsWindow : Window
 
             warning.Text = "";
             S.SetShortcut(kind, false, modifiers, vk);
-            S.Apply(Settings.Area.None);
+            S.Apply(Settings.Area.HotKey);
             Finish();
         };
 
