@@ -152,7 +152,15 @@ internal sealed class CaptureFlight
     /// </summary>
     private void AddBadge()
     {
-        badge = new Grid
+        badge = PlayMark(badgeScale);
+        // Inserted just below the clip, so the clothespin still draws over the badge.
+        container.Children.Insert(container.Children.IndexOf(clip), badge);
+    }
+
+    /// <summary>The play mark, 28 px across before <paramref name="scale"/>; a recording's card on the line wears it too.</summary>
+    internal static Grid PlayMark(WMedia.ScaleTransform scale)
+    {
+        var badge = new Grid
         {
             Width = 28,
             Height = 28,
@@ -161,7 +169,7 @@ internal sealed class CaptureFlight
             IsHitTestVisible = false,
         };
         badge.Children.Add(Theme.Glass(0, true, 1.15));
-        badge.LayoutTransform = badgeScale;
+        badge.LayoutTransform = scale;
         badge.Children.Add(new System.Windows.Shapes.Path
         {
             Data = WMedia.Geometry.Parse("M 11,8.5 L 20,14 L 11,19.5 Z"),
@@ -170,8 +178,7 @@ internal sealed class CaptureFlight
             StrokeThickness = 1,
             StrokeLineJoin = WMedia.PenLineJoin.Round,
         });
-        // Inserted just below the clip, so the clothespin still draws over the badge.
-        container.Children.Insert(container.Children.IndexOf(clip), badge);
+        return badge;
     }
 
     private void Run()

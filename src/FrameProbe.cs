@@ -7,7 +7,8 @@ namespace Hangshot;
 /// <summary>
 /// Frame timing for the --perf run: every frame the compositor starts between Start and Stop,
 /// split by the phase the run has marked, and the time each frame loop's step took. Stop writes
-/// the report to the log. Outside a run every call here does nothing.
+/// the report to the log. Outside a run Mark, Work and Stop do nothing; Start begins one, and
+/// DisplayRefreshRate answers at any time.
 /// </summary>
 internal static class FrameProbe
 {

@@ -9,7 +9,7 @@ namespace Hangshot;
 /// taskbar, never activated and click-through, so it shows things without ever being in the way.
 /// It is placed in physical pixels and draws its content in layout units at that monitor's DPI.
 /// </summary>
-internal class Overlay : Window
+internal sealed class Overlay : Window
 {
     /// <summary>Made in the constructor, so callers can exclude the window from capture before it shows.</summary>
     public IntPtr Handle { get; }

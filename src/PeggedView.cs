@@ -59,7 +59,7 @@ internal sealed partial class PeggedView
         card.Children.Add(glass);
         card.Children.Add(photo);
         card.Children.Add(edge);
-        if (item.IsVideo) card.Children.Add(Badge());
+        if (item.IsVideo) card.Children.Add(CaptureFlight.PlayMark(badgeScale));
         card.Children.Add(copied = CopiedMark());
         card.Children.Add(cross = Cross());
         card.Children.Add(new Clothespin
@@ -199,30 +199,6 @@ internal sealed partial class PeggedView
         card.Children.Insert(0, shadow);
         // The play mark is sized with the card as in the flight: 30% of the shorter side, 22 to 64.
         badgeScale.ScaleX = badgeScale.ScaleY = Math.Clamp(Math.Min(size.Width, size.Height) * 0.3, 22, 64) / 28.0;
-    }
-
-    // The play mark on a recording, as CaptureFlight draws it.
-    private Grid Badge()
-    {
-        var play = new Grid
-        {
-            Width = 28,
-            Height = 28,
-            HorizontalAlignment = HorizontalAlignment.Center,
-            VerticalAlignment = VerticalAlignment.Center,
-            IsHitTestVisible = false,
-            LayoutTransform = badgeScale,
-        };
-        play.Children.Add(Theme.Glass(0, true, 1.15));
-        play.Children.Add(new Path
-        {
-            Data = Geometry.Parse("M 11,8.5 L 20,14 L 11,19.5 Z"),
-            Fill = Theme.Primary,
-            Stroke = Theme.Primary,
-            StrokeThickness = 1,
-            StrokeLineJoin = PenLineJoin.Round,
-        });
-        return play;
     }
 
     // "Copied", on glass in the middle of the card while Line.CopiedId is this card.

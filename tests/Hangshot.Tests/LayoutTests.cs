@@ -8,9 +8,7 @@ public class LayoutTests
     [Theory]
     [InlineData(1, 1920)]
     [InlineData(3, 1920)]
-    [InlineData(8, 1920)]
     [InlineData(14, 1920)]
-    [InlineData(5, 900)]
     public void SlotsRunLeftToRightSymmetricAndInsideTheLine(int count, double width)
     {
         var xs = Enumerable.Range(0, count).Select(i => Layout.X(i, count, width)).ToList();

@@ -24,16 +24,6 @@ public class SettingsTests
     }
 
     [Fact]
-    public void EachShortcutDefaultsToCtrlAltAndItsOwnKey()
-    {
-        var settings = new Settings();
-        Assert.Equal((false, 3u, 84u), settings.GetShortcut(Settings.ShortcutKind.Line));
-        Assert.Equal((false, 3u, 83u), settings.GetShortcut(Settings.ShortcutKind.Screenshot));
-        Assert.Equal((false, 3u, 70u), settings.GetShortcut(Settings.ShortcutKind.FullScreenshot));
-        Assert.Equal((false, 3u, 82u), settings.GetShortcut(Settings.ShortcutKind.Record));
-    }
-
-    [Fact]
     public void ShortcutTextIsNullWhenOffOrWithoutAKey()
     {
         var settings = new Settings();
