@@ -343,8 +343,9 @@ internal sealed class AppController
             new MenuTiles(
                 new MenuAction(TrayMenu.Camera, Loc.L("Screenshot", "Captura", "Capture"), Capture.Screenshot,
                     S.ShortcutText(Settings.ShortcutKind.Screenshot)),
-                new MenuAction(TrayMenu.WholeScreen, Loc.L("Whole screen", "Pantalla completa", "Écran entier"), () => Later.After(0.25, Capture.ScreenshotWholeScreen),
-                    S.ShortcutText(Settings.ShortcutKind.FullScreenshot)),
+                // A quarter second later, as Screenshot and Record wait, so the menu has faded from the picture.
+                new MenuAction(TrayMenu.WholeScreen, Loc.L("Whole screen", "Pantalla completa", "Écran entier"),
+                    () => Later.After(0.25, Capture.ScreenshotWholeScreen), S.ShortcutText(Settings.ShortcutKind.FullScreenshot)),
                 Capture.IsRecording
                     ? new MenuAction(TrayMenu.Stop, Loc.L("Stop", "Detener", "Arrêter"), Capture.Stop,
                         S.ShortcutText(Settings.ShortcutKind.Record), true, red)

@@ -245,10 +245,10 @@ internal sealed partial class PeggedView
     // was moved into a folder, where it is kept, or into the Recycle Bin; either way the card leaves
     // the line, with the crumple for the bin. Explorer can finish a move just after the drag
     // returns, so a file still there is looked at once more a second later.
-    private static void Settle(Line line, Guid id, string path, bool moved)
+    private static void Settle(Line line, Guid id, string path, bool lookAgain)
     {
         if (!File.Exists(path)) line.Drop(id, Recycled(path));
-        else if (moved) Later.After(1, () => Settle(line, id, path, false));
+        else if (lookAgain) Later.After(1, () => Settle(line, id, path, false));
     }
 
     // A file gone to the Recycle Bin looks the same as one moved to a folder; the bin tells them
