@@ -188,8 +188,9 @@ sealed class DemoStage : Window
     /// </summary>
     public void Typing(double seconds)
     {
-        // Eased: a constant-rate fill reads as a spinner.
-        var a = new DoubleAnimation(0, ((FrameworkElement)progress.Parent).ActualWidth - 72, TimeSpan.FromSeconds(seconds)) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseInOut } };
+        // Eased: a constant-rate fill reads as a spinner. The body's ActualWidth already leaves out
+        // its 36-unit margins, so the full bar matches the text width, nw - 72.
+        var a = new DoubleAnimation(0, ((FrameworkElement)progress.Parent).ActualWidth, TimeSpan.FromSeconds(seconds)) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseInOut } };
         progress.BeginAnimation(FrameworkElement.WidthProperty, a);
     }
 }

@@ -707,9 +707,11 @@ internal static class DemoRecorder
         var c = paint.PictureCenter;
         (double rx, double ry) = paint.CircleSize;
         // The same ellipse as the animated trace, inked all at once in 0.01 steps so the still
-        // shows the finished circle.
-        for (double t = 0; t <= 1.0; t += 0.01)
+        // shows the finished circle. The step is counted in whole numbers, since adding 0.01 a
+        // hundred times lands just past 1 and would skip the last point.
+        for (int step = 0; step <= 100; step++)
         {
+            double t = step / 100.0;
             paint.Ink(new System.Windows.Point(c.X + rx * Math.Sin(t * 2.15 * Math.PI),
                                                 c.Y - ry * Math.Cos(t * 2.15 * Math.PI)));
         }

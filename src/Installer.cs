@@ -233,14 +233,15 @@ static class Installer
 
     /// <summary>
     /// The installed files are in use until this process exits, so a detached shell command
-    /// removes them a moment later.
+    /// removes them a moment later. Only Hangshot.exe is deleted, and the folder only when that
+    /// leaves it empty, since the chosen folder may hold the user's own files too.
     /// </summary>
     static void DeleteAfterExit(string folder)
     {
         // The ping waits about two seconds so this process can exit and release its files before
-        // rmdir runs. The folder is passed through an environment variable rather than spliced
-        // into the command text.
-        var command = "/c ping -n 3 127.0.0.1 >nul & rmdir /s /q \"%REMOVE_FOLDER%\"";
+        // del runs. The folder is passed through an environment variable rather than spliced
+        // into the command text. rmdir without /s fails on a folder that isn't empty.
+        var command = "/c ping -n 3 127.0.0.1 >nul & del /f /q \"%REMOVE_FOLDER%\\Hangshot.exe\" & rmdir \"%REMOVE_FOLDER%\"";
         try
         {
             var start = new ProcessStartInfo("cmd.exe", command)

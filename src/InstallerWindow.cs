@@ -36,7 +36,9 @@ internal sealed class InstallerWindow : Window
 
     // Choices carried from the options page to the final install step.
     private string folder;
-    private bool startMenu = true, desktop, signIn = true, openWhenDone = true;
+    // An existing desktop shortcut turns the option on once, so an update keeps the shortcut
+    // instead of defaulting it off, while Back and Next keep whatever the user chose.
+    private bool startMenu = true, desktop = Installer.HasDesktopShortcut, signIn = true, openWhenDone = true;
     private readonly Installer.Installed installed = Installer.Current();
     private bool keepCaptures = true, removeSettings;
 
@@ -83,7 +85,8 @@ internal sealed class InstallerWindow : Window
             Child = new Path
             {
                 Data = Geometry.Parse("M 11,11 L 21,21 M 21,11 L 11,21"),
-                Stroke = new SolidColorBrush(Color.FromRgb(42, 44, 72)),
+                // The dark header needs a light glyph, or the button can't be seen on it.
+                Stroke = dark ? Text : new SolidColorBrush(Color.FromRgb(42, 44, 72)),
                 StrokeThickness = 1.6,
                 StrokeStartLineCap = PenLineCap.Round,
                 StrokeEndLineCap = PenLineCap.Round,
@@ -190,11 +193,6 @@ internal sealed class InstallerWindow : Window
 
     private void Choices()
     {
-        // An existing desktop shortcut turns the option on, so an update keeps the shortcut
-        // instead of defaulting it off. Once the user switches it on, going Back and Next again
-        // keeps it on.
-        desktop = Installer.HasDesktopShortcut || desktop;
-
         Page(Loc.L("A few choices", "Unas cuantas opciones", "Quelques choix"), Loc.L("You can change these later in Settings.", "Puedes cambiarlas luego en la configuración.", "Vous pourrez les changer plus tard dans les paramètres."));
 
         body.Children.Add(new Border { Height = 10 });
@@ -335,7 +333,8 @@ internal sealed class InstallerWindow : Window
         body.Children.Add(sub);
         // Each page fades in instead of replacing the last with a hard cut.
         body.Opacity = 0;
-        body.BeginAnimation(OpacityProperty, new DoubleAnimation(1, TimeSpan.FromSeconds(0.2)));
+        // From 0 each time, as the last page's held animation would otherwise keep it at 1.
+        body.BeginAnimation(OpacityProperty, new DoubleAnimation(0, 1, TimeSpan.FromSeconds(0.2)));
     }
 
     private void Failed(string title, string message, Action back)

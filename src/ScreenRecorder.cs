@@ -138,29 +138,34 @@ internal sealed partial class ScreenRecorder
         profile.Video.PixelAspectRatio.Numerator = 1;
         profile.Video.PixelAspectRatio.Denominator = 1;
 
-        // GetFileFromPathAsync needs an existing file; creating it also empties an earlier file at
-        // the same path.
-        File.Create(path).Dispose();
-        var file = await StorageFile.GetFileFromPathAsync(path);
-        using (IRandomAccessStream output = await file.OpenAsync(FileAccessMode.ReadWrite))
+        try
         {
-            var transcoder = new MediaTranscoder { HardwareAccelerationEnabled = true };
-            // Capture starts only once the source and profile exist, so no frame is queued before
-            // Starting can drain it.
-            session.StartCapture();
+            // GetFileFromPathAsync needs an existing file; creating it also empties an earlier file
+            // at the same path.
+            File.Create(path).Dispose();
+            var file = await StorageFile.GetFileFromPathAsync(path);
+            using (IRandomAccessStream output = await file.OpenAsync(FileAccessMode.ReadWrite))
+            {
+                var transcoder = new MediaTranscoder { HardwareAccelerationEnabled = true };
+                // Capture starts only once the source and profile exist, so no frame is queued before
+                // Starting can drain it.
+                session.StartCapture();
 
-            PrepareTranscodeResult prepared =
-                await transcoder.PrepareMediaStreamSourceTranscodeAsync(source, output, profile);
-            if (!prepared.CanTranscode)
-                throw new InvalidOperationException($"Cannot record: {prepared.FailureReason}");
-            await prepared.TranscodeAsync();
+                PrepareTranscodeResult prepared =
+                    await transcoder.PrepareMediaStreamSourceTranscodeAsync(source, output, profile);
+                if (!prepared.CanTranscode)
+                    throw new InvalidOperationException($"Cannot record: {prepared.FailureReason}");
+                await prepared.TranscodeAsync();
+            }
         }
-
-        // Reached only after the transcode completes, which happens once a request returns a null
-        // sample.
-        session.Dispose();
-        pool.Dispose();
-        d3d.Dispose();
+        finally
+        {
+            // Reached once the transcode completes, which happens when a request returns a null
+            // sample, or when preparing or running it fails; either way capture must end here.
+            session.Dispose();
+            pool.Dispose();
+            d3d.Dispose();
+        }
     }
 
     (IDirect3DSurface surface, TimeSpan time)? Next()

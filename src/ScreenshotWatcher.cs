@@ -75,24 +75,27 @@ internal sealed class ScreenshotWatcher
 
         if (!Directory.Exists(Folder))
         {
-            waitForFolder ??= new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
-            // A handler is added on every call that finds the folder missing, so repeated calls
-            // can stack handlers on the shared timer.
-            waitForFolder.Tick += (_, _) =>
+            // The timer and its one handler are made on the first call that finds the folder
+            // missing; later calls only start it again, so no second watcher is ever made.
+            if (waitForFolder == null)
             {
-                if (stopped || !Directory.Exists(Folder)) return;
-                waitForFolder.Stop();
-                // Start again once the folder exists, which takes the baseline and begins
-                // watching.
-                Start();
-            };
+                waitForFolder = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
+                waitForFolder.Tick += (_, _) =>
+                {
+                    if (stopped || !Directory.Exists(Folder)) return;
+                    waitForFolder.Stop();
+                    // Start again once the folder exists, which takes the baseline and begins
+                    // watching.
+                    Start();
+                };
+            }
             waitForFolder.Start();
             return;
         }
 
         // Anything already on disk isn't ours; only what appears after launch is.
         known = new HashSet<string>(
-            Listing().Where(f => Created(f) < LaunchDate),
+            (Listing() ?? new List<string>()).Where(f => Created(f) < LaunchDate),
             StringComparer.OrdinalIgnoreCase);
         // The initial scan reports files created since launch but before the watcher existed.
         Scan();
@@ -147,8 +150,8 @@ internal sealed class ScreenshotWatcher
 
     private void Scan()
     {
-        if (stopped) return;
-        List<string> files = Listing();
+        // An unreadable folder skips the scan, so known keeps the files already there.
+        if (stopped || Listing() is not { } files) return;
         var unfinished = new List<string>();
 
         foreach (string file in files.Where(f => !known.Contains(f) && IsCandidate(f)))
@@ -175,7 +178,7 @@ internal sealed class ScreenshotWatcher
             ScheduleScan(unfinished.Any(Hangshot.Images.IsVideo) ? 1.0 : 0.3);
     }
 
-    private List<string> Listing()
+    private List<string>? Listing()
     {
         try
         {
@@ -191,8 +194,8 @@ internal sealed class ScreenshotWatcher
         }
         catch
         {
-            // An unreadable folder yields an empty listing, which empties known on the next scan.
-            return new List<string>();
+            // An unreadable folder, such as a drive briefly gone, yields no listing at all.
+            return null;
         }
     }
 

@@ -685,10 +685,11 @@ sealed class SettingsWindow : Window
         void Start()
         {
             if (recording) return;
+            // Only one recorder runs at a time. Starting a second one finishes the first, so its
+            // window handler can't take the keys meant for this one; Build() and Closed call
+            // whichever one started last.
+            stopRecordingShortcut?.Invoke();
             recording = true;
-            // Only one recorder is tracked at a time. Starting a second one replaces this
-            // reference without finishing the first. Build() and Closed call whichever one started
-            // last.
             stopRecordingShortcut = Finish;
             text.Text = Loc.L("Press the keys", "Pulsa las teclas", "Appuyez sur les touches");
             box.BorderBrush = p.Accent;

@@ -52,10 +52,11 @@ internal static class StartupRegistration
             {
                 var task = StartupTask.GetAsync(TaskId).AsTask().GetAwaiter().GetResult();
                 // EnabledByPolicy and the disabled states all take the enable path, so only a
-                // plain Enabled task is turned off.
+                // plain Enabled task is turned off. A policy-enabled answer is on, as IsEnabled reads it.
                 if (task.State == StartupTaskState.Enabled)
                     task.Disable();
-                else if (task.RequestEnableAsync().AsTask().GetAwaiter().GetResult() != StartupTaskState.Enabled)
+                else if (task.RequestEnableAsync().AsTask().GetAwaiter().GetResult()
+                         is not (StartupTaskState.Enabled or StartupTaskState.EnabledByPolicy))
                     throw new InvalidOperationException(Loc.L(
                         "Windows has it turned off. Turn Hangshot back on in Settings, Apps, Startup.",
                         "Windows lo tiene desactivado. Vuelve a activar Hangshot en Configuración, Aplicaciones, Inicio.",

@@ -26,8 +26,10 @@ internal sealed class Tray : IDisposable
         };
         icon.Visible = true;
         // The taskbar can flip white↔black under us — re-read every time the preferences change.
-        SystemEvents.UserPreferenceChanged += (_, _) => Redraw();
+        SystemEvents.UserPreferenceChanged += PreferenceChanged;
     }
+
+    private void PreferenceChanged(object? sender, UserPreferenceChangedEventArgs e) => Redraw();
 
     /// <summary>Recording state shows in the glyph and the tooltip.</summary>
     bool recording;
@@ -118,6 +120,8 @@ internal sealed class Tray : IDisposable
 
     public void Dispose()
     {
+        // The static event would otherwise keep this tray alive and redraw its freed icon.
+        SystemEvents.UserPreferenceChanged -= PreferenceChanged;
         icon.Visible = false;
         icon.Dispose();
         // The last handle made by Redraw is freed here.
