@@ -52,7 +52,8 @@ internal static class StartupRegistration
             {
                 var task = StartupTask.GetAsync(TaskId).AsTask().GetAwaiter().GetResult();
                 // EnabledByPolicy and the disabled states all take the enable path, so only a
-                // plain Enabled task is turned off. A policy-enabled answer is on, as IsEnabled reads it.
+                // plain Enabled task is turned off. A policy-enabled answer counts as on, as
+                // IsEnabled reads it.
                 if (task.State == StartupTaskState.Enabled)
                     task.Disable();
                 else if (task.RequestEnableAsync().AsTask().GetAwaiter().GetResult()
