@@ -57,8 +57,8 @@ sealed class SettingsWindow : Window
 
     void Build()
     {
-        // The offset is read before the old scroller is replaced. Line 165 swaps the content, and
-        // the new viewer starts at the top.
+        // The offset is read before the old scroller is replaced. Setting Content below swaps it,
+        // and the new viewer starts at the top.
         if (scroller is not null) scrollOffset = scroller.VerticalOffset;
         // A recorder still waiting for keys holds handlers on this window. The rebuild throws away
         // its controls, so those handlers must be detached first.

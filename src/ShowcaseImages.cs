@@ -8,10 +8,7 @@ using System.Windows.Media.Imaging;
 namespace Hangshot;
 
 /// <summary>
-/// Makes p-06's five inspiration slots real images.
-///
-/// p-06 asks for a lake, a piece of code, a chart, a chat, and a website draft.
-/// Generated, so untrustworthy as photographs, but honest as showcase art.
+/// Draws the five showcase pictures: a lake, a piece of code, a chart, a chat, and a website draft.
 /// </summary>
 internal static class ShowcaseImages
 {
@@ -23,7 +20,7 @@ internal static class ShowcaseImages
     private const double h = 1000;
 
     /// <summary>
-    /// The five images, in the order p-06 lists them.
+    /// Writes the five images into folder and returns their paths, in the order listed above.
     /// </summary>
     public static List<string> Write(string folder)
     {

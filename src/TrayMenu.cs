@@ -28,8 +28,6 @@ namespace Hangshot;
 
 internal sealed class TrayMenu : Window
 {
-    // ---- the few spots that keep their own brush type ---------------------
-
     static readonly System.Windows.Media.SolidColorBrush Accent = new(System.Windows.Media.Color.FromRgb(91, 108, 245));
     public static void Show(IEnumerable<MenuEntry> entries, POINT at)
     {
