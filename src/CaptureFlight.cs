@@ -28,20 +28,20 @@ internal sealed class CaptureFlight
                            bool video = false, Action? shown = null)
     {
         // A snap trip lasts 0.8 seconds against the normal 0.65.
-        var pass = new CaptureFlight(image, from, to, tilt, screen, false, snap ? 0.8 : FlyDuration, scale);
+        var flight = new CaptureFlight(image, from, to, tilt, screen, false, snap ? 0.8 : FlyDuration, scale);
         if (snap)
         {
             // The shutter follows the key by a few frames; the pictures arrive as the crack dies.
-            pass.hold = 0.28;
-            pass.flash.Opacity = 0.85;
+            flight.hold = 0.28;
+            flight.flash.Opacity = 0.85;
         }
 
         if (video)
-            pass.AddBadge();
-        pass.completion = completion;
+            flight.AddBadge();
+        flight.completion = completion;
         if (shown != null)
-            pass.window.Visible += shown;
-        pass.Run();
+            flight.window.Visible += shown;
+        flight.Run();
     }
 
     /// <summary>
@@ -52,10 +52,10 @@ internal sealed class CaptureFlight
     {
         // From and to are the same card, because a fall moves from where the card hangs rather
         // than between two places.
-        var pass = new CaptureFlight(image, card, card, tilt, screen, true, 0.55, scale);
+        var flight = new CaptureFlight(image, card, card, tilt, screen, true, 0.55, scale);
         if (shown != null)
-            pass.window.Visible += shown;
-        pass.Run();
+            flight.window.Visible += shown;
+        flight.Run();
     }
 
     private readonly Overlay window = new();
@@ -267,8 +267,7 @@ internal sealed class CaptureFlight
         // Cubed: it starts slowly, then goes.
         var e = raw * raw * raw;
         // It leans past where it started rather than turning the way it came.
-        var crawl = tilt + (tilt * 7 + 20) * e;
-        rotate.Angle = crawl;
+        rotate.Angle = tilt + (tilt * 7 + 20) * e;
         move.X = to.Left + to.Width / 2 - container.Width / 2;
         // Drops 520 DIPs in all, which is the drop height the fall window was sized for.
         move.Y = to.Top + 520 * e;

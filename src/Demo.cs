@@ -125,15 +125,15 @@ sealed class DemoStage : Window
         var bar = new Grid { Width = w, Height = 48, Background = new SolidColorBrush(Color.FromArgb(216, 243, 243, 250)) };
         // Sits flush with the canvas bottom, so its 48-unit height matches the Grid's Height.
         Canvas.SetTop(bar, h - 48);
-        var orb = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+        var appTiles = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
         // Each pair gives the red channel at the two ends of a tile's gradient.
-        foreach ((byte a, byte b) in new (byte, byte)[] { (142, 183), (103, 74), (255, 244) })
-            orb.Children.Add(new Border
+        foreach ((byte redFrom, byte redTo) in new (byte, byte)[] { (142, 183), (103, 74), (255, 244) })
+            appTiles.Children.Add(new Border
             {
                 Width = 28, Height = 28, Margin = new Thickness(6, 0, 6, 0), CornerRadius = new(7),
-                Background = new LinearGradientBrush(Color.FromRgb(a, 155, 255), Color.FromRgb(b, 155, 245), 45)
+                Background = new LinearGradientBrush(Color.FromRgb(redFrom, 155, 255), Color.FromRgb(redTo, 155, 245), 45)
             });
-        bar.Children.Add(orb);
+        bar.Children.Add(appTiles);
         if (InboxDialog.AppIcon() is { } icon)
             bar.Children.Add(new Image { Source = icon, Width = 22, Height = 22, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 90, 0) });
         bar.Children.Add(new TextBlock
@@ -190,8 +190,7 @@ sealed class DemoStage : Window
     {
         // Eased: a constant-rate fill reads as a spinner. The body's ActualWidth already leaves out
         // its 36-unit margins, so the full bar matches the text width, nw - 72.
-        var a = new DoubleAnimation(0, ((FrameworkElement)progress.Parent).ActualWidth, TimeSpan.FromSeconds(seconds)) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseInOut } };
-        progress.BeginAnimation(FrameworkElement.WidthProperty, a);
+        progress.BeginAnimation(FrameworkElement.WidthProperty, new DoubleAnimation(0, ((FrameworkElement)progress.Parent).ActualWidth, TimeSpan.FromSeconds(seconds)) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseInOut } });
     }
 }
 
@@ -209,14 +208,14 @@ sealed class FakePointer
 
     public FakePointer()
     {
-        var p = new System.Windows.Shapes.Path
+        var arrow = new System.Windows.Shapes.Path
         {
             Data = Geometry.Parse("M 1,1 L 1,21 L 5.8,16.4 L 9.2,24 L 12.5,22.6 L 9.1,15.2 L 15.6,15.2 Z"),
             Fill = Brushes.White, Stroke = Brushes.Black, StrokeThickness = 1.3, StrokeLineJoin = PenLineJoin.Round,
             Effect = new DropShadowEffect { BlurRadius = 5, ShadowDepth = 2, Direction = 270, Opacity = .35 },
             RenderTransform = press
         };
-        window.Content = new Canvas { Children = { p } };
+        window.Content = new Canvas { Children = { arrow } };
     }
 
     /// <summary>The pointer's hot spot is its tip: where a click lands, where a line is selected.</summary>
@@ -239,7 +238,7 @@ sealed class FakePointer
     public void Show() => window.ShowQuietly();
 
     /// <summary>Moves along a path given as a function of eased progress from 0 to 1.</summary>
-    public Task Trace(Func<double, Point> at, double seconds, Action<Point>? along = null)
+    public Task Trace(Func<double, Point> path, double seconds, Action<Point>? along = null)
     {
         var done = new TaskCompletionSource();
         double elapsed = 0;
@@ -252,9 +251,9 @@ sealed class FakePointer
             // For example, elapsed 1.03 of 1 s still gives 1.
             double f = Math.Min(1, elapsed / seconds);
             // The path function receives eased progress, not raw time.
-            this.at = at(Ease.InOut(f));
+            at = path(Ease.InOut(f));
             Place();
-            along?.Invoke(this.at);
+            along?.Invoke(at);
             if (f < 1) return true;
             done.SetResult(); return false;
         }, "demo pointer").Start();
@@ -264,7 +263,7 @@ sealed class FakePointer
     /// <summary>Ease-in-out glide; `along` sees the eased (x, y) so a selection can track it.</summary>
     public Task Move(Point to, double seconds, Action<Point>? along = null)
     {
-        // The start point is captured once, so `along` changing nothing can't move the origin
+        // The start point is captured once, so nothing `along` does can move the origin
         // mid-glide.
         var from = at;
         var done = new TaskCompletionSource();
@@ -278,9 +277,9 @@ sealed class FakePointer
             Place();
             // Only the callback is timed, so the probe measures selection work, not pointer
             // placement.
-            long g = Stopwatch.GetTimestamp();
+            long start = Stopwatch.GetTimestamp();
             along?.Invoke(at);
-            FrameProbe.Work("demo drag/select", Stopwatch.GetElapsedTime(g).TotalMilliseconds);
+            FrameProbe.Work("demo drag/select", Stopwatch.GetElapsedTime(start).TotalMilliseconds);
             if (f < 1) return true;
             done.SetResult(); return false;
         }, "demo pointer").Start();

@@ -76,7 +76,7 @@ internal static class DemoRecorder
         panel.ShowQuietly();
 
         pointer = new FakePointer();
-        pointer.Jump(Dip(0.64, 0.66));
+        pointer.Jump(AtFraction(0.64, 0.66));
         await Wait(0.6);
 
         // Record the whole screen.
@@ -142,7 +142,7 @@ internal static class DemoRecorder
 
         // Reveal.
         FrameProbe.Mark("reveal");
-        await pointer.Move(Dip(0.56, 0.0), 1.0);
+        await pointer.Move(AtFraction(0.56, 0.0), 1.0);
         await Wait(0.35);
         line.Revealed = true;
         // Shot is scheduled from the moment it is called, so the delay counts from here, not from
@@ -165,7 +165,7 @@ internal static class DemoRecorder
         await Wait(1.0);
 
         // Tuck the line away.
-        await pointer.Move(Dip(0.72, 0.70), 0.9);
+        await pointer.Move(AtFraction(0.72, 0.70), 0.9);
         await Wait(0.6);
         FrameProbe.Mark("tuck");
         line.Revealed = false;
@@ -186,7 +186,7 @@ internal static class DemoRecorder
 
         // The whole screen.
         FrameProbe.Mark("prtscn");
-        await pointer.Move(Dip(0.70, 0.72), 0.7);
+        await pointer.Move(AtFraction(0.70, 0.72), 0.7);
         line.Revealed = false;
         await Wait(0.9);
         await KeyToast.Show(screen, new[] { "PrtScn" }, 0.9);
@@ -215,10 +215,10 @@ internal static class DemoRecorder
         await Wait(1.4);
 
         // Drags: one photo to each side of the screen.
-        await pointer.Move(Dip(0.70, 0.72), 0.8);
+        await pointer.Move(AtFraction(0.70, 0.72), 0.8);
         line.Revealed = false;
         await Wait(0.8);
-        await pointer.Move(Dip(0.45, 0.0), 0.9);
+        await pointer.Move(AtFraction(0.45, 0.0), 0.9);
         await Wait(0.3);
         line.Revealed = true;
         await Wait(0.8);
@@ -232,7 +232,7 @@ internal static class DemoRecorder
         ViewerWindow.CloseAll();
 
         // The folder: drag a photo onto its tile, then drag something out of it.
-        await pointer.Move(Dip(0.66, 0.70), 0.7);
+        await pointer.Move(AtFraction(0.66, 0.70), 0.7);
         line.Revealed = false;
         await Wait(1.0);
         FrameProbe.Mark("folders");
@@ -290,7 +290,7 @@ internal static class DemoRecorder
         line.Discard(drop.Id);
         Shot("fall", 0.15);
         await Wait(1.4);
-        await pointer.Move(Dip(0.70, 0.72), 0.9);
+        await pointer.Move(AtFraction(0.70, 0.72), 0.9);
         await Wait(0.6);
         line.Revealed = false;
         await Wait(1.4);
@@ -324,10 +324,10 @@ internal static class DemoRecorder
     // the most visible drag, the stack itself doing the moving.
     static async Task Reorder(Pegged item)
     {
-        var outside = line.Items.Where(i => !i.Falling).ToList();
+        var cards = line.Items.Where(i => !i.Falling).ToList();
         // The target is the last card's center, taken before the drag starts. The pointer aims
         // there even as the stack reorders beneath it.
-        var to = Center(outside[^1].Id);
+        var to = Center(cards[^1].Id);
         await pointer.Move(Center(item.Id), 0.8);
         await pointer.Press();
         line.DraggingId = item.Id;
@@ -397,36 +397,36 @@ internal static class DemoRecorder
         await Wait(0.8);
 
         // The line's last photo goes into the folder.
-        var nebula = line.Items.Last(i => !i.Falling);
-        await pointer.Move(Center(nebula.Id), 0.8);
+        var photo = line.Items.Last(i => !i.Falling);
+        await pointer.Move(Center(photo.Id), 0.8);
         await pointer.Press();
-        line.DraggingId = nebula.Id;
+        line.DraggingId = photo.Id;
         panel.Kick();
-        var nebulaSize = Layout.PhotoSize(new System.Windows.Size(nebula.Thumb.PixelWidth, nebula.Thumb.PixelHeight));
-        using (var ghost = new DragGhost(nebula.Thumb, nebulaSize, new System.Windows.Point(nebulaSize.Width / 2, nebulaSize.Height / 2)))
+        var photoSize = Layout.PhotoSize(new System.Windows.Size(photo.Thumb.PixelWidth, photo.Thumb.PixelHeight));
+        using (var ghost = new DragGhost(photo.Thumb, photoSize, new System.Windows.Point(photoSize.Width / 2, photoSize.Height / 2)))
         {
             await pointer.Move(folderWindow.NextTile, 1.3,
                 p => ghost.MoveTo(new POINT { X = (int)p.X, Y = (int)p.Y }));
             await pointer.Release();
         }
         line.DraggingId = null;
-        folderWindow.Add(nebula.Thumb, Path.GetFileName(nebula.Path));
+        folderWindow.Add(photo.Thumb, Path.GetFileName(photo.Path));
         // The line closes the gap immediately. The folder window already shows the photo, added
         // just above.
-        line.Drop(nebula.Id, false);                    // The line fills the gap; the folder has it.
+        line.Drop(photo.Id, false);                    // The line fills the gap; the folder has it.
         await Wait(1.3);
 
         // Drag the folder's first photo back out: up to reveal the line, then onto it.
-        await pointer.Move(Dip(0.5, 0.72), 0.6);
+        await pointer.Move(AtFraction(0.5, 0.72), 0.6);
         line.Revealed = false;
         await Wait(1.0);
         await pointer.Move(folderWindow.Tile(0), 0.9);
         await pointer.Press();
         // Tile 0 holds the photo added from extra, so the ghost uses the same image.
-        var nebulaImage = Images.Thumbnail(extra, 480);
+        var extraThumb = Images.Thumbnail(extra, 480);
         var tile = DemoFolder.TileSize;
         int slot;
-        using (var tileGhost = new DragGhost(nebulaImage, tile, new System.Windows.Point(tile.Width / 2, tile.Height / 2)))
+        using (var tileGhost = new DragGhost(extraThumb, tile, new System.Windows.Point(tile.Width / 2, tile.Height / 2)))
         {
             // Top + 2 puts the pointer on the top edge, which reveals the line before the drop.
             await pointer.Move(Px(screen.Bounds.Left + screen.Bounds.Width * 0.55, screen.Bounds.Top + 2), 1.2,
@@ -449,7 +449,7 @@ internal static class DemoRecorder
         }
         await Wait(1.8);
         folderWindow.Close();
-        await pointer.Move(Dip(0.66, 0.70), 0.7);
+        await pointer.Move(AtFraction(0.66, 0.70), 0.7);
         line.Revealed = false;
         await Wait(1.0);
     }
@@ -518,16 +518,16 @@ internal static class DemoRecorder
         preview.Place(half.Left, half.Top, half.Width, half.Height);
         var edgeX = left ? screen.Bounds.Left + 30.0 * screen.Scale
                          : screen.Bounds.Right - 30.0 * screen.Scale;
-        var preview2Shown = false;
+        var previewShown = false;
         await pointer.Move(Px(edgeX, screen.Bounds.Top + screen.Bounds.Height * 0.48), 1.1,
             p =>
             {
                 ghost.MoveTo(new POINT { X = (int)p.X, Y = (int)p.Y });
                 // The preview appears once the pointer is within 6% of the screen width from the
-                // chosen edge, which is 115 px on a 1920 px screen. preview2Shown makes it, and
+                // chosen edge, which is 115 px on a 1920 px screen. previewShown makes it, and
                 // its still, happen only once per drag.
-                bool condition = left ? (p.X < screen.Bounds.Left + screen.Bounds.Width * 0.06) : (p.X > screen.Bounds.Right - screen.Bounds.Width * 0.06);
-                if (condition && !preview2Shown) { preview2Shown = true; preview.ShowQuietly(); Shot(left ? "drag-left" : "drag-right", 0.1); }
+                bool nearEdge = left ? (p.X < screen.Bounds.Left + screen.Bounds.Width * 0.06) : (p.X > screen.Bounds.Right - screen.Bounds.Width * 0.06);
+                if (nearEdge && !previewShown) { previewShown = true; preview.ShowQuietly(); Shot(left ? "drag-left" : "drag-right", 0.1); }
             });
         await Wait(0.25);
         await pointer.Release();
@@ -564,7 +564,7 @@ internal static class DemoRecorder
     static bool shots;
     static int clickChecks, clickFailures;
 
-    static System.Windows.Point Dip(double fx, double fy) =>
+    static System.Windows.Point AtFraction(double fx, double fy) =>
         new(screen.Bounds.Left + screen.Bounds.Width * fx,
             screen.Bounds.Top + Math.Max(1, screen.Bounds.Height * fy));
     static System.Windows.Point Px(double x, double y) => new(x, y);
@@ -583,7 +583,7 @@ internal static class DemoRecorder
     static System.Windows.Point Center(Guid id) =>
         panel.CardFrame(id) is { } r
             ? new System.Windows.Point((r.Left + r.Right) / 2.0, (r.Top + r.Bottom) / 2.0)
-            : Dip(0.5, 0.1);
+            : AtFraction(0.5, 0.1);
 
     static string SaveImage(BitmapSource image, string name)
     {
@@ -651,7 +651,7 @@ internal static class DemoRecorder
         panel.ShowQuietly();
 
         pointer = new FakePointer();
-        pointer.Jump(Dip(0.7, 0.75));
+        pointer.Jump(AtFraction(0.7, 0.75));
         await Wait(1.5);
 
         // The line revealed, its second photo copied.
@@ -664,7 +664,7 @@ internal static class DemoRecorder
         await Wait(0.45);
         Save("line");
         await Wait(1.5);
-        pointer.Jump(Dip(0.7, 0.75));
+        pointer.Jump(AtFraction(0.7, 0.75));
         line.Revealed = false;
         await Wait(1.0);
 

@@ -153,9 +153,9 @@ internal sealed class InstallerWindow : Window
         if (fresh)
         {
             // The folder row reuses Radius as its top gap, which is 18.
-            var never = new Grid { Margin = new Thickness(0, Radius, 0, 0) };
-            never.ColumnDefinitions.Add(new ColumnDefinition());
-            never.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            var folderRow = new Grid { Margin = new Thickness(0, Radius, 0, 0) };
+            folderRow.ColumnDefinitions.Add(new ColumnDefinition());
+            folderRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
             var pick = new StackPanel();
             pick.Children.Add(Label(Loc.L("Install to", "Instalar en", "Installer dans"), 13, FontWeights.SemiBold, Text));
@@ -164,26 +164,26 @@ internal sealed class InstallerWindow : Window
             var path = Label(folder, 12.5, FontWeights.Normal, Subtle);
             path.TextTrimming = TextTrimming.CharacterEllipsis;
             pick.Children.Add(path);
-            never.Children.Add(pick);
+            folderRow.Children.Add(pick);
 
             var change = Button(Loc.L("Change…", "Cambiar…", "Modifier…"), primary: false, click: () =>
             {
-                Microsoft.Win32.OpenFolderDialog panel = new()
+                Microsoft.Win32.OpenFolderDialog dialog = new()
                 {
                     Title = Loc.L("Choose where to install", "Elige dónde instalar", "Choisissez où installer"),
                 };
                 // Cancelling the dialog leaves the earlier folder in place.
-                if (panel.ShowDialog(this) != true) return;
+                if (dialog.ShowDialog(this) != true) return;
                 // They pick a parent folder; Hangshot gets its own directory inside it, the
                 // way an installer would, so the app never lands loose in someone's Documents.
-                folder = System.IO.Path.Combine(panel.FolderName, "Hangshot");
+                folder = System.IO.Path.Combine(dialog.FolderName, "Hangshot");
                 path.Text = folder;
             });
             change.VerticalAlignment = VerticalAlignment.Center;
             Grid.SetColumn(change, 1);
-            never.Children.Add(change);
+            folderRow.Children.Add(change);
 
-            body.Children.Add(never);
+            body.Children.Add(folderRow);
         }
 
         // Next opens the choices page and keeps the folder picked here.
@@ -202,7 +202,7 @@ internal sealed class InstallerWindow : Window
 
         var note = Label(Loc.L("By installing, you agree to the ", "Al instalar, aceptas la ", "En installant, vous acceptez la "), 12, FontWeights.Normal, Subtle);
         note.Margin = new Thickness(0, 16, 0, 0);
-        var link = new Hyperlink(new Run(Loc.L("Hangshot license", "licencia de Hangshot", "licence de Hangshot"))) { Foreground = new SolidColorBrush(Color.FromRgb(91, 108, 245)), Cursor = System.Windows.Input.Cursors.Hand };
+        var link = new Hyperlink(new Run(Loc.L("Hangshot license", "licencia de Hangshot", "licence de Hangshot"))) { Foreground = Accent, Cursor = System.Windows.Input.Cursors.Hand };
         link.Click += (_, _) => Legal.Show();
         note.Inlines.Add(link);
         note.Inlines.Add(".");
@@ -471,8 +471,7 @@ internal sealed class InstallerWindow : Window
         // The line the captures hang from.
         PathFigure line = new() { StartPoint = new System.Windows.Point(-4, 22) };
         line.Segments.Add(new QuadraticBezierSegment(new System.Windows.Point(276, 46), new System.Windows.Point(556, 22), true));
-        var ungeometry = new PathGeometry(new[] { line });
-        canvas.Children.Add(new Path { Data = ungeometry, Stroke = new SolidColorBrush(Color.FromArgb(176, 112, 116, 152)), StrokeThickness = 1.4 });
+        canvas.Children.Add(new Path { Data = new PathGeometry(new[] { line }), Stroke = new SolidColorBrush(Color.FromArgb(176, 112, 116, 152)), StrokeThickness = 1.4 });
 
         Brush[] brushes =
         {
@@ -490,7 +489,7 @@ internal sealed class InstallerWindow : Window
             // so its height at parameter t is 22 + 48·t·(1−t). t is taken as x over the 552-wide
             // canvas, and 2 is added so the tile sits just under the line. For example, x 276
             // gives t 0.5 and y 22 + 12 + 2 = 36.
-            double linedY = 22 + 48 * t * (1 - t) + 2;
+            double lineY = 22 + 48 * t * (1 - t) + 2;
 
             var tile = new System.Windows.Controls.Canvas { Width = 96, Height = 66 };
             Rectangle picture = new()
@@ -517,7 +516,7 @@ internal sealed class InstallerWindow : Window
             Canvas.SetLeft(tile, xs[i] - 48);
             // The extra 4 drops the tile below the line, so the clip, which reaches 8 above the
             // tile, overlaps the line.
-            Canvas.SetTop(tile, linedY + 4);
+            Canvas.SetTop(tile, lineY + 4);
             canvas.Children.Add(tile);
         }
 

@@ -296,13 +296,13 @@ sealed class SettingsWindow : Window
             if (!armed)
             {
                 armed = true;
-                ((TextBlock)((Decorator)resetButton!).Child!).Text = Loc.L("Click again to reset", "Haz clic otra vez", "Cliquez à nouveau");
+                ((TextBlock)resetButton!.Child!).Text = Loc.L("Click again to reset", "Haz clic otra vez", "Cliquez à nouveau");
                 // After 4 seconds the button is disarmed and its label restored, even if reset
                 // already ran on a second click in the meantime.
                 Later.After(4, () =>
                 {
                     armed = false;
-                    if (((Decorator)resetButton).Child is TextBlock t) t.Text = Loc.L("Reset settings", "Restablecer ajustes", "Réinitialiser les paramètres");
+                    if (resetButton!.Child is TextBlock t) t.Text = Loc.L("Reset settings", "Restablecer ajustes", "Réinitialiser les paramètres");
                 });
                 return;
             }
@@ -542,7 +542,7 @@ sealed class SettingsWindow : Window
             double x = f * trackWidth;   // margins are measured from the left, so the knobs sweep to near the right edge
             thumb.Margin = new Thickness(x, 0, 0, 0);
             dot.Margin = new Thickness(x + 4, 0, 0, 0);
-            fill.Width = x + 9;
+            fill.Width = x + trackLeft;
             label.Text = format(v);
         }
 
@@ -626,13 +626,13 @@ sealed class SettingsWindow : Window
 
             // The stored modifiers and key are read before the Backspace check so that turning the
             // shortcut off can write them back as they were.
-            var (_, machi, mvk) = S.GetShortcut(kind);
+            var (_, storedModifiers, storedKey) = S.GetShortcut(kind);
             // Backspace (or Delete) turns the shortcut off; nothing is left listening for it then.
             if (key is Key.Back or Key.Delete)
             {
                 // Only the off flag changes. The previous modifiers and key are written back
                 // unchanged, so they are still stored while the shortcut is off.
-                S.SetShortcut(kind, true, machi, mvk);
+                S.SetShortcut(kind, true, storedModifiers, storedKey);
                 S.Apply(Settings.Area.HotKey);
                 Finish();
                 return;
@@ -653,10 +653,9 @@ sealed class SettingsWindow : Window
 
             uint modifiers = Modifiers();
             bool singleKey = (key == Key.PrintScreen) || (key >= Key.F1 && key <= Key.F24);
-            // The mask 0xB is Alt (1), Ctrl (2) and Win (8) as built by Modifiers(), leaving out
-            // Shift (4). So Shift+K is refused, while PrintScreen and F1 to F24 may stand alone or
-            // with Shift only.
-            if ((modifiers & 0xB) == 0 && !singleKey)   // none of Alt, Ctrl or Win
+            // The mask is Alt, Ctrl and Win as built by Modifiers(), leaving out Shift. So Shift+K is
+            // refused, while PrintScreen and F1 to F24 may stand alone or with Shift only.
+            if ((modifiers & (Native.MOD_ALT | Native.MOD_CONTROL | Native.MOD_WIN)) == 0 && !singleKey)
             {
                 warning.Text = Loc.L("Include Ctrl, Alt or Win.", "Incluye Ctrl, Alt o Win.", "Incluez Ctrl, Alt ou Win.");
                 return;
@@ -666,10 +665,10 @@ sealed class SettingsWindow : Window
             foreach (var other in Enum.GetValues<Settings.ShortcutKind>())
             {
                 if (other == kind) continue;
-                var (off, omachi, ovk) = S.GetShortcut(other);
+                var (off, otherModifiers, otherKey) = S.GetShortcut(other);
                 // Only shortcuts that are switched on count as taken. A disabled one keeps its
                 // stored keys but does not block them here.
-                if (!off && omachi == modifiers && ovk == vk)
+                if (!off && otherModifiers == modifiers && otherKey == vk)
                 {
                     warning.Text = Loc.L("Already used for another action here.", "Ya se usa para otra acción aquí.", "Déjà utilisé pour une autre action ici.");
                     return;
@@ -719,10 +718,10 @@ sealed class SettingsWindow : Window
     static uint Modifiers()
     {
         uint m = 0;
-        if (Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl)) m |= 2;     // Ctrl
-        if (Keyboard.IsKeyDown(Key.LeftAlt) || Keyboard.IsKeyDown(Key.RightAlt)) m |= 1;       // Alt
-        if (Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift)) m |= 4;   // Shift
-        if (Keyboard.IsKeyDown(Key.LWin) || Keyboard.IsKeyDown(Key.RWin)) m |= 8;              // Win
+        if (Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl)) m |= Native.MOD_CONTROL;
+        if (Keyboard.IsKeyDown(Key.LeftAlt) || Keyboard.IsKeyDown(Key.RightAlt)) m |= Native.MOD_ALT;
+        if (Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift)) m |= Native.MOD_SHIFT;
+        if (Keyboard.IsKeyDown(Key.LWin) || Keyboard.IsKeyDown(Key.RWin)) m |= Native.MOD_WIN;
         return m;
     }
 
