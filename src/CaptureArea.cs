@@ -39,7 +39,7 @@ internal static class CaptureArea
         if (foreground != nint.Zero
             && Native.DwmGetWindowAttribute(foreground, ExtendedFrameBounds, out var bounds,
                    Marshal.SizeOf<Native.RECT>()) == 0
-            && Near(bounds.Width, w) && Near(bounds.Height, h))
+            && Near(w, bounds.Width) && Near(h, bounds.Height))
             return bounds;
         return null;
     }

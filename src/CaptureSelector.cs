@@ -141,15 +141,15 @@ internal sealed class CaptureSelector
             canvas.Children.Add(sizeTag);
 
             // The idle mode hint: floats over the screen until you start dragging.
-            var hintText = new StackPanel { Orientation = Orientation.Horizontal };
-            hintText.Children.Add(new TextBlock
+            var hintRow = new StackPanel { Orientation = Orientation.Horizontal };
+            hintRow.Children.Add(new TextBlock
             {
                 Text = forRecording ? "\uE7C8" : "\uE722", // record or camera: same idiom, the glyph says which
                 FontFamily = new FontFamily("Segoe Fluent Icons, Segoe MDL2 Assets"), FontSize = 15,
                 Foreground = forRecording ? new SolidColorBrush(Color.FromRgb(0xFF, 0x5F, 0x5F)) : Brushes.White,
                 VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 10, 0)
             });
-            hintText.Children.Add(new TextBlock
+            hintRow.Children.Add(new TextBlock
             {
                 Text = forRecording
                     ? Loc.L("Drag to record an area · Click to record the whole screen · Esc to cancel",
@@ -162,7 +162,7 @@ internal sealed class CaptureSelector
             });
             hint = new Border
             {
-                Child = hintText, CornerRadius = new CornerRadius(18), Padding = new Thickness(16, 9, 18, 10),
+                Child = hintRow, CornerRadius = new CornerRadius(18), Padding = new Thickness(16, 9, 18, 10),
                 Background = new SolidColorBrush(Color.FromArgb(0xE0, 0x1C, 0x1C, 0x1E)), IsHitTestVisible = false,
                 BorderBrush = new SolidColorBrush(Color.FromArgb(0x30, 0xFF, 0xFF, 0xFF)), BorderThickness = new Thickness(1)
             };

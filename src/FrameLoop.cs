@@ -88,11 +88,11 @@ internal sealed class FrameLoop
         first = false;
         last = time;
         // The work timer only runs while the frame probe is running.
-        var stopwatch = FrameProbe.Running ? Stopwatch.GetTimestamp() : 0;
+        var workStart = FrameProbe.Running ? Stopwatch.GetTimestamp() : 0;
         // The loop stops itself as soon as the step reports that nothing is moving, so idle
         // animations cost no frames.
         if (!this.step(step)) Stop();
-        if (stopwatch != 0)
-            FrameProbe.Work(name, Stopwatch.GetElapsedTime(stopwatch).TotalMilliseconds);
+        if (workStart != 0)
+            FrameProbe.Work(name, Stopwatch.GetElapsedTime(workStart).TotalMilliseconds);
     }
 }

@@ -98,11 +98,10 @@ static class Installer
                 }
             }
 
-            // A downloaded file carries a "this came from the internet" mark; drop it from
-            // the installed copy.
             File.Move(temp, target, overwrite: true);
-            // Removing the alternate data stream clears the internet-origin mark; a missing stream
-            // or a failure here must not stop the install.
+            // A downloaded file carries a "this came from the internet" mark in an alternate data
+            // stream; removing it clears the mark, and a missing stream or a failure here must not
+            // stop the install.
             try { File.Delete(target + ":Zone.Identifier"); }
             catch { }
         }
@@ -120,23 +119,23 @@ static class Installer
         if (options.OpenAtSignIn) run.SetValue("Hangshot", $"\"{target}\"");
         else run.DeleteValue("Hangshot", throwOnMissingValue: false);
 
-        using var k = Registry.CurrentUser.CreateSubKey(UninstallKey);
-        k.SetValue("DisplayName", "Hangshot");
-        k.SetValue("DisplayVersion", Version);
-        k.SetValue("Publisher", Publisher);
-        k.SetValue("DisplayIcon", $"\"{target}\",0");
-        k.SetValue("InstallLocation", folder);
+        using var key = Registry.CurrentUser.CreateSubKey(UninstallKey);
+        key.SetValue("DisplayName", "Hangshot");
+        key.SetValue("DisplayVersion", Version);
+        key.SetValue("Publisher", Publisher);
+        key.SetValue("DisplayIcon", $"\"{target}\",0");
+        key.SetValue("InstallLocation", folder);
         // The installed copy handles removal itself through the --uninstall switch.
-        k.SetValue("UninstallString", $"\"{target}\" --uninstall");
-        k.SetValue("QuietUninstallString", $"\"{target}\" --uninstall --quiet");
-        k.SetValue("URLInfoAbout", "https://screenshots.example");
-        k.SetValue("HelpLink", "https://screenshots.example/support/");
-        k.SetValue("InstallDate", DateTime.Now.ToString("yyyyMMdd"));
+        key.SetValue("UninstallString", $"\"{target}\" --uninstall");
+        key.SetValue("QuietUninstallString", $"\"{target}\" --uninstall --quiet");
+        key.SetValue("URLInfoAbout", "https://screenshots.example");
+        key.SetValue("HelpLink", "https://screenshots.example/support/");
+        key.SetValue("InstallDate", DateTime.Now.ToString("yyyyMMdd"));
         // EstimatedSize is in kilobytes; a 3,145,728-byte exe records 3072.
-        k.SetValue("EstimatedSize",
+        key.SetValue("EstimatedSize",
             (int)(new FileInfo(target).Length / 1024), RegistryValueKind.DWord);
-        k.SetValue("NoModify", 1, RegistryValueKind.DWord);
-        k.SetValue("NoRepair", 1, RegistryValueKind.DWord);
+        key.SetValue("NoModify", 1, RegistryValueKind.DWord);
+        key.SetValue("NoRepair", 1, RegistryValueKind.DWord);
 
         progress.Report(1);
     }

@@ -249,7 +249,7 @@ internal sealed class InstallerWindow : Window
         Buttons(Button(Loc.L("Finish", "Terminar", "Terminer"), primary: true, click: () =>
         {
             // Hiding first means the window is gone before the app launches.
-            Hide(); // vanish first, so the dialog never sits next to the app launching
+            Hide();
             if (openWhenDone)
                 // Launch off the UI thread, then close the dialog once the launch has run.
                 System.Threading.Tasks.Task.Run(() => Installer.Launch(folder)).ContinueWith(_ => Dispatcher.Invoke(Close));

@@ -238,14 +238,14 @@ internal sealed class LineWindow : Window
     {
         screen = Settings.Current.ScreenMode == "primary" ? Screen.Primary() : (screen ?? Screen.UnderPointer());
         Screen = screen;
-        var a = screen.Work;
+        var work = screen.Work;
         // Height is in device pixels: at CardScale 1.0 on a 1.5x screen, 210 × 1 × 1.5 = 315.
         int height = (int)Math.Round(210 * CardScale * screen.Scale);
         Native.RECT cur; Native.GetWindowRect(Handle, out cur);
         bool dpiChanged = Math.Abs(Dpi - screen.Scale) > 0.01;
         // Nothing moves when the rect already matches and the DPI is unchanged, which avoids
         // needless relayouts.
-        if (!dpiChanged && cur.Left == a.Left && cur.Top == a.Top && cur.Width == a.Width && cur.Height == height)
+        if (!dpiChanged && cur.Left == work.Left && cur.Top == work.Top && cur.Width == work.Width && cur.Height == height)
             return;
         // A hidden line moving to a screen of another DPI is shown for the move.
         bool prepareHidden = !IsVisible && dpiChanged && firstFrameShown;
@@ -254,7 +254,7 @@ internal sealed class LineWindow : Window
         // The placement is issued twice; with a DPI change the first call can be resized again by
         // the system.
         for (int attempt = 0; attempt < 2; attempt++) Native.SetWindowPos(Handle, Native.HWND_TOPMOST,
-            a.Left, a.Top, a.Width, height, Native.SWP_NOACTIVATE);
+            work.Left, work.Top, work.Width, height, Native.SWP_NOACTIVATE);
         if (prepareHidden) Hide();
         // This checks the DPI again after the move, so the log line notes only a mismatch that is
         // still there.

@@ -44,7 +44,7 @@ internal sealed class PrintScreenKey : IDisposable
             int msg = wParam.ToInt32();
             // Only key-down runs the action, queued to the creating thread so the hook returns
             // quickly.
-            if (msg == WM_KEYDOWN || msg == WM_SYSKEYDOWN) dispatcher.BeginInvoke((Delegate)pressed);
+            if (msg == WM_KEYDOWN || msg == WM_SYSKEYDOWN) dispatcher.BeginInvoke(pressed);
             // Returning non-zero swallows both press and release, so no other app sees the key.
             return new IntPtr(1);
         }

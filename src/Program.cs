@@ -75,10 +75,10 @@ internal static class Program
                 // nothing else pops up over the strip under test.
                 Settings.UseTemporary(new Settings { Welcomed = true, TourSeen = true, InboxOffered = true, SoundOff = true });
                 var screen = Screen.Primary();
-                var left = new LineWindow(new Line());
-                left.PlaceOnScreen(screen);
-                left.ShowQuietly();
-                left.ShowDropStrip(true);
+                var lineWindow = new LineWindow(new Line());
+                lineWindow.PlaceOnScreen(screen);
+                lineWindow.ShowQuietly();
+                lineWindow.ShowDropStrip(true);
                 // This point is one pixel below the top of the work area, a third of the way
                 // across, where the armed strip should sit.
                 var top = new Native.POINT { X = screen.Work.Left + screen.Work.Width / 3, Y = screen.Work.Top + 1 };
@@ -86,14 +86,14 @@ internal static class Program
                 {
                     // WindowFromPoint reports the topmost window at the point, so a match means
                     // the strip is intercepting that spot.
-                    var armed = WindowFromPoint(top) == left.Handle;
-                    left.ShowDropStrip(false);
+                    var armed = WindowFromPoint(top) == lineWindow.Handle;
+                    lineWindow.ShowDropStrip(false);
                     // The delay gives the disarm time to take effect before the check runs again.
                     Later.After(0.3, () =>
                     {
-                        var disarmed = WindowFromPoint(top) == left.Handle;
+                        var disarmed = WindowFromPoint(top) == lineWindow.Handle;
                         Log.Write($"[drop strip test] armed catches top edge: {armed}, disarmed lets it through: {!disarmed}");
-                        left.Close();
+                        lineWindow.Close();
                         dev.Shutdown();
                     });
                 });
@@ -130,13 +130,12 @@ internal static class Program
             var dev = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
             dev.Startup += (_, _) => Later.After(1.5, () =>
             {
-                var cancelled = false;
                 CaptureSelector.Pick(false, (_, _, _) => { });
                 Later.After(1.0, () =>
                 {
                     Native.GetWindowThreadProcessId(Native.GetForegroundWindow(), out var pid);
                     Log.Write($"[picker test] foreground is ours: {pid == Environment.ProcessId}, Esc registered: {CaptureSelector.EscapeRegistered}");
-                    cancelled = CaptureSelector.Cancel();
+                    var cancelled = CaptureSelector.Cancel();
                     Log.Write($"[picker test] cancelled: {cancelled}, open after cancel: {CaptureSelector.IsOpen}");
                     dev.Shutdown();
                 });
@@ -260,7 +259,7 @@ internal static class Program
         // exactly once.
         using var openSettings = new EventWaitHandle(false, EventResetMode.AutoReset, OpenSettingsSignal);
         // Another process can set this named event to shut the running instance down cleanly.
-        using var quit = new EventWaitHandle(false, EventResetMode.AutoReset, "Local\\Hangshot.Quit");
+        using var quit = new EventWaitHandle(false, EventResetMode.AutoReset, Installer.QuitSignal);
 
         var app = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
         var controller = new AppController();

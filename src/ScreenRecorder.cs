@@ -200,11 +200,11 @@ internal sealed partial class ScreenRecorder
             });
 
             // Clamp to the captured buffer so the copy never reads outside it.
-            Texture2DDescription cd = raw.Description;
+            Texture2DDescription captured = raw.Description;
             // If the region runs past the captured buffer, only the part inside is copied and the
             // rest of the owned texture stays unset.
-            int right = Math.Min(x + width, (int)cd.Width);
-            int bottom = Math.Min(y + height, (int)cd.Height);
+            int right = Math.Min(x + width, (int)captured.Width);
+            int bottom = Math.Min(y + height, (int)captured.Height);
 
             // The immediate context is shared with the media pipeline's use of the device, so
             // copies are serialised on contextLock.

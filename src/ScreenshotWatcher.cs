@@ -175,7 +175,7 @@ internal sealed class ScreenshotWatcher
 
         // Videos take longer to finish writing, so poll them less often.
         if (unfinished.Count > 0)
-            ScheduleScan(unfinished.Any(Hangshot.Images.IsVideo) ? 1.0 : 0.3);
+            ScheduleScan(unfinished.Any(Images.IsVideo) ? 1.0 : 0.3);
     }
 
     private List<string>? Listing()

@@ -786,7 +786,7 @@ internal sealed partial class TourWindow : Window
             // This entrance runs once per visit and is staggered by 60 ms per card. It is separate
             // from the looping highlight.
             card.BeginAnimation(OpacityProperty, new DoubleAnimation(0, 1, TimeSpan.FromSeconds(0.3)) { BeginTime = start });
-            ((TranslateTransform)card.RenderTransform).BeginAnimation(TranslateTransform.YProperty, new DoubleAnimation(10, 0, TimeSpan.FromSeconds(0.35)) { BeginTime = start, EasingFunction = Out });
+            card.RenderTransform.BeginAnimation(TranslateTransform.YProperty, new DoubleAnimation(10, 0, TimeSpan.FromSeconds(0.35)) { BeginTime = start, EasingFunction = Out });
             // Cards are placed two per row, left to right: i = 0 and 1 fill row 0, up to i = 4 and
             // 5 in row 2.
             Grid.SetColumn(card, i % 2);
@@ -836,15 +836,15 @@ internal sealed partial class TourWindow : Window
         }
 
         var menu = new StackPanel();
-        var caption = new Grid { Margin = new Thickness(4, 4, 4, 4) };
-        caption.ColumnDefinitions.Add(new ColumnDefinition());
-        caption.ColumnDefinitions.Add(new ColumnDefinition());
+        var captureRow = new Grid { Margin = new Thickness(4, 4, 4, 4) };
+        captureRow.ColumnDefinitions.Add(new ColumnDefinition());
+        captureRow.ColumnDefinitions.Add(new ColumnDefinition());
 
-        Border? captionButton = null;
+        Border? screenshotButton = null;
         foreach (var (column, glyph, label) in new[]
         {
-            (0, "\uE722", Loc.L("Screenshot", "Captura", "Capture")),
-            (1, "\uE714", Loc.L("Record", "Grabar", "Enregistrer")),
+            (0, TrayMenu.Camera, Loc.L("Screenshot", "Captura", "Capture")),
+            (1, TrayMenu.Video, Loc.L("Record", "Grabar", "Enregistrer")),
         })
         {
             var cell = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center };
@@ -860,12 +860,12 @@ internal sealed partial class TourWindow : Window
                 Background = new SolidColorBrush(dark ? MediaColor.FromArgb(0x14, 255, 255, 255) : MediaColor.FromArgb(0x0A, 0, 0, 0)),
             };
             // Keeps the Screenshot cell so it can be styled after the loop.
-            if (column == 0) captionButton = button;
+            if (column == 0) screenshotButton = button;
 
             Grid.SetColumn(button, column);
-            caption.Children.Add(button);
+            captureRow.Children.Add(button);
         }
-        menu.Children.Add(caption);
+        menu.Children.Add(captureRow);
 
         foreach (var item in new[] { Loc.L("Show line", "Mostrar tendedero", "Afficher la corde"), Loc.L("Settings…", "Configuración…", "Paramètres…") })
             menu.Children.Add(new TextBlock { Text = item, FontFamily = Theme.Font, FontSize = 11.5, Foreground = Text, Margin = new Thickness(10, 3, 10, 4) });
@@ -906,21 +906,21 @@ internal sealed partial class TourWindow : Window
         Anim(dropDown, TranslateTransform.YProperty, 7.6,
              K(0, 6), K(1.05, 6), K(1.3, 0, Out), K(7.6, 0));
 
-        captionButton!.BorderBrush = new SolidColorBrush(MediaColor.FromArgb(0, 91, 108, 245));
-        captionButton.BorderThickness = new Thickness(1.5);
+        screenshotButton!.BorderBrush = new SolidColorBrush(MediaColor.FromArgb(0, 91, 108, 245));
+        screenshotButton.BorderThickness = new Thickness(1.5);
 
         // These coordinates and the highlight box below are fixed to where the Screenshot cell is
         // drawn in the menu at (230,44). Changing the menu's position or padding means moving them
         // too.
         const double shotX = 281, shotY = 68;   // the Screenshot button in the menu
-        var captionHighlight = new Border { CornerRadius = new CornerRadius(6), Background = Accent, Opacity = 0, IsHitTestVisible = false };
-        Canvas.SetLeft(captionHighlight, 236);
-        Canvas.SetTop(captionHighlight, 50);
-        captionHighlight.Width = 79;
-        captionHighlight.Height = 44;
-        Panel.SetZIndex(captionHighlight, 71);
-        canvas.Children.Add(captionHighlight);
-        Anim(captionHighlight, OpacityProperty, 7.6,
+        var screenshotHighlight = new Border { CornerRadius = new CornerRadius(6), Background = Accent, Opacity = 0, IsHitTestVisible = false };
+        Canvas.SetLeft(screenshotHighlight, 236);
+        Canvas.SetTop(screenshotHighlight, 50);
+        screenshotHighlight.Width = 79;
+        screenshotHighlight.Height = 44;
+        Panel.SetZIndex(screenshotHighlight, 71);
+        canvas.Children.Add(screenshotHighlight);
+        Anim(screenshotHighlight, OpacityProperty, 7.6,
              K(0, 0), K(1.6, 0), K(1.75, 0.18), K(2.05, 0.18), K(2.2, 0), K(7.6, 0));
 
         // Click the tray icon, then the Screenshot button: a flash, and the new photo hangs on the line.
@@ -993,12 +993,12 @@ internal sealed partial class TourWindow : Window
                  K(0, 1), K(1.0, 1), K(1.7, 0.93), K(1.85, 1, Out), K(7.2, 1));
 
         // The circle drawn in the editor, shown on the photo once it's saved.
-        var tipColour = MediaColor.FromRgb(0xE5, 0x38, 0x3B);
-        var tip = new Ellipse { Width = 26, Height = 18, Stroke = new SolidColorBrush(tipColour), StrokeThickness = 2, Opacity = 0 };
-        Canvas.SetLeft(tip, 31);
-        Canvas.SetTop(tip, 21);
-        heldCard.Children.Add(tip);
-        Anim(tip, OpacityProperty, 7.2,
+        var inkColour = MediaColor.FromRgb(0xE5, 0x38, 0x3B);
+        var mark = new Ellipse { Width = 26, Height = 18, Stroke = new SolidColorBrush(inkColour), StrokeThickness = 2, Opacity = 0 };
+        Canvas.SetLeft(mark, 31);
+        Canvas.SetTop(mark, 21);
+        heldCard.Children.Add(mark);
+        Anim(mark, OpacityProperty, 7.2,
              K(0, 0), K(4.45, 0), K(4.6, 1), K(7.2, 1));
 
         // The updated photo swings as it's put back.
@@ -1028,23 +1028,23 @@ internal sealed partial class TourWindow : Window
         figure.Segments.Add(new PolyLineSegment(trace.GetRange(1, trace.Count - 1), true));
 
         // One dash and one gap, each a little over a third of the path; moving the offset draws the stroke in.
-        var drivenDash = total / 3 + 1;
+        var dash = total / 3 + 1;
 
         var trail = new MediaPath
         {
             Data = new PathGeometry([figure]),
-            Stroke = new SolidColorBrush(tipColour),
+            Stroke = new SolidColorBrush(inkColour),
             StrokeThickness = 3,
             StrokeStartLineCap = PenLineCap.Round,
             StrokeEndLineCap = PenLineCap.Round,
             StrokeLineJoin = PenLineJoin.Round,
-            StrokeDashArray = new DoubleCollection { drivenDash, drivenDash },
-            StrokeDashOffset = drivenDash,
+            StrokeDashArray = new DoubleCollection { dash, dash },
+            StrokeDashOffset = dash,
             HorizontalAlignment = HorizontalAlignment.Left,
             VerticalAlignment = VerticalAlignment.Top,
         };
         Anim(trail, MediaPath.StrokeDashOffsetProperty, 7.2,
-             K(0, drivenDash), K(2.3, drivenDash), K(3.3, drivenDash - total / 3, Linear), K(7.2, 0));
+             K(0, dash), K(2.3, dash), K(3.3, dash - total / 3, Linear), K(7.2, 0));
 
         var dots = new StackPanel
         {
@@ -1057,8 +1057,8 @@ internal sealed partial class TourWindow : Window
 
         // The editor is 230 × 118. Its scale centre, (115,59), is the middle, so it opens and
         // closes about its centre.
-        var caption = new Grid { Width = 230, Height = 118, Opacity = 0 };
-        caption.Children.Add(new Border
+        var editor = new Grid { Width = 230, Height = 118, Opacity = 0 };
+        editor.Children.Add(new Border
         {
             CornerRadius = new CornerRadius(8),
             Background = new SolidColorBrush(dark ? MediaColor.FromRgb(0x2C, 0x2C, 0x30) : Colors.White),
@@ -1066,21 +1066,21 @@ internal sealed partial class TourWindow : Window
             BorderThickness = new Thickness(1),
             Effect = new DropShadowEffect { BlurRadius = 16, ShadowDepth = 4, Direction = 270, Opacity = 0.25 },
         });
-        caption.Children.Add(dots);
-        caption.Children.Add(artboard);
-        caption.Children.Add(trail);
+        editor.Children.Add(dots);
+        editor.Children.Add(artboard);
+        editor.Children.Add(trail);
 
         // The editor window opens after the press and closes once the drawing is saved.
-        var view = new ScaleTransform(0.9, 0.9, 115, 59);
-        caption.RenderTransform = view;
-        Canvas.SetLeft(caption, 105);
-        Canvas.SetTop(caption, 54);
-        Panel.SetZIndex(caption, 60);
-        stage.Children.Add(caption);
-        Anim(caption, OpacityProperty, 7.2,
+        var editorScale = new ScaleTransform(0.9, 0.9, 115, 59);
+        editor.RenderTransform = editorScale;
+        Canvas.SetLeft(editor, 105);
+        Canvas.SetTop(editor, 54);
+        Panel.SetZIndex(editor, 60);
+        stage.Children.Add(editor);
+        Anim(editor, OpacityProperty, 7.2,
              K(0, 0), K(1.8, 0), K(2, 1), K(4.2, 1), K(4.4, 0), K(7.2, 0));
         foreach (var prop in new[] { ScaleTransform.ScaleXProperty, ScaleTransform.ScaleYProperty })
-            Anim(view, prop, 7.2,
+            Anim(editorScale, prop, 7.2,
                  K(0, 0.9), K(1.8, 0.9), K(2.05, 1, Out), K(4.2, 1), K(4.4, 0.95), K(7.2, 0.9));
 
         // Ctrl+S, to save the drawing.
@@ -1097,19 +1097,19 @@ internal sealed partial class TourWindow : Window
         var (pointer, press) = Pointer(stage);
         // Adding 30 to the card top puts the pointer near the middle of the 60-px-tall card.
         var (heldSlot, restY) = (Slots[1], CardTop(Slots[1]) + 30);
-        var tipX = Canvas.GetLeft(caption);
+        var editorX = Canvas.GetLeft(editor);
         // The trace is in the editor's coordinates, so the editor's canvas offset (105,54) is
         // added. For example, trace[0] = (150.5, 69) becomes (255.5, 123).
-        var tipY = Canvas.GetTop(caption);    // the trace is drawn in the caption's coordinates
-        var pointerX = new List<Frame> { K(0, 330), K(0.9, heldSlot), K(1.7, heldSlot), K(2.3, tipX + trace[0].X) };
-        var pointerY = new List<Frame> { K(0, 160), K(0.9, restY), K(1.7, restY), K(2.3, tipY + trace[0].Y) };
+        var editorY = Canvas.GetTop(editor);    // the trace is drawn in the editor's coordinates
+        var pointerX = new List<Frame> { K(0, 330), K(0.9, heldSlot), K(1.7, heldSlot), K(2.3, editorX + trace[0].X) };
+        var pointerY = new List<Frame> { K(0, 160), K(0.9, restY), K(1.7, restY), K(2.3, editorY + trace[0].Y) };
         // Every second point is used, with times spread over 2.3 to 3.3 s by arc length fraction,
         // so the pointer moves at a steady speed along the ellipse.
         for (var i = 2; i < trace.Count; i += 2)
         {
             var at = 2.3 + 1.0 * lengths[i] / total;
-            pointerX.Add(K(at, tipX + trace[i].X, Linear));
-            pointerY.Add(K(at, tipY + trace[i].Y, Linear));
+            pointerX.Add(K(at, editorX + trace[i].X, Linear));
+            pointerY.Add(K(at, editorY + trace[i].Y, Linear));
         }
         // These keys must stay after the last trace key at 3.3 s to keep the times in order.
         pointerX.AddRange(new[] { K(3.9, 360), K(7.2, 330) });
@@ -1135,31 +1135,31 @@ internal sealed partial class TourWindow : Window
         // The card names follow their role, not their slot: this one starts in slot 1.
         var (_, firstShift, firstSway) = LooseCard(stage, cards[0], Slots[1], Tilts[1]);
         var (_, thirdShift, thirdSway) = LooseCard(stage, cards[2], Slots[2], Tilts[2]);
-        var (keepCard, keepShift, keepSway) = LooseCard(stage, cards[1], Slots[0], Tilts[0]);
+        var (carriedCard, carriedShift, carriedSway) = LooseCard(stage, cards[1], Slots[0], Tilts[0]);
 
         // The carried photo lifts off, travels to the last slot and settles there.
         var lift = CardTop(Slots[2]) - CardTop(Slots[0]);
-        Anim(keepShift, TranslateTransform.XProperty, 6.6,
+        Anim(carriedShift, TranslateTransform.XProperty, 6.6,
              K(0, 0), K(1.0, 0), K(2.8, Slots[2] - Slots[0]), K(6.4, Slots[2] - Slots[0]), K(6.45, 0), K(6.6, 0));
-        Anim(keepShift, TranslateTransform.YProperty, 6.6,
+        Anim(carriedShift, TranslateTransform.YProperty, 6.6,
              K(0, 0), K(1.0, 0), K(1.2, -8, Out), K(2.8, lift - 8), K(3.05, lift, Bounce), K(6.4, lift), K(6.45, 0), K(6.6, 0));
 
         // Slightly see-through while it's carried, then a swing once it's hung again.
-        Anim(keepCard, OpacityProperty, 6.6,
+        Anim(carriedCard, OpacityProperty, 6.6,
              K(0, 1), K(1.0, 1), K(1.1, 0.85), K(2.8, 0.85), K(2.9, 1), K(6.6, 1));
-        Swing(keepSway, 6.6, 2.85, Tilts[0], 6);
+        Swing(carriedSway, 6.6, 2.85, Tilts[0], 6);
 
-        void Slide(TranslateTransform move, RotateTransform rotate, double from, double y, double tilt)
+        void Slide(TranslateTransform move, RotateTransform rotate, double from, double start, double tilt)
         {
             // Each sliding card moves one slot spacing left, 220 − 110 = 110 px. Its vertical step
             // follows the rope curve between the two positions.
             var to = from - (Slots[1] - Slots[0]);
             var step = CardTop(to) - CardTop(from);
             Anim(move, TranslateTransform.XProperty, 6.6,
-                 K(0, 0), K(y, 0), K(y + 0.4, -(Slots[1] - Slots[0]), Out), K(6.4, -(Slots[1] - Slots[0])), K(6.45, 0), K(6.6, 0));
+                 K(0, 0), K(start, 0), K(start + 0.4, -(Slots[1] - Slots[0]), Out), K(6.4, -(Slots[1] - Slots[0])), K(6.45, 0), K(6.6, 0));
             Anim(move, TranslateTransform.YProperty, 6.6,
-                 K(0, 0), K(y, 0), K(y + 0.4, step, Out), K(6.4, step), K(6.45, 0), K(6.6, 0));
-            Swing(rotate, 6.6, y + 0.25, tilt, 4);
+                 K(0, 0), K(start, 0), K(start + 0.4, step, Out), K(6.4, step), K(6.45, 0), K(6.6, 0));
+            Swing(rotate, 6.6, start + 0.25, tilt, 4);
         }
         // The card in slot 1 moves at 1.5 s and the one in slot 2 at 2.0 s, as the carried card
         // passes them.

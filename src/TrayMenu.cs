@@ -167,7 +167,7 @@ internal sealed class TrayMenu : Window
         // HWND_TOPMOST, so the menu sits above the taskbar the tray icon is
         // part of. Placed twice, without activating.
         for (var i = 0; i < 2; i++)
-            SetWindowPos(hwnd, HWND_TOPMOST, x, y, w, h, 0x0010);
+            SetWindowPos(hwnd, HWND_TOPMOST, x, y, w, h, SWP_NOACTIVATE);
 
         Activate();
         SetForegroundWindow(hwnd);              // ...and bring it forward so keys land here
@@ -341,7 +341,7 @@ internal sealed class TrayMenu : Window
 
         // When a trailing element is given, such as a toggle track, it takes the right-hand column
         // and any shortcut text is not shown.
-        UIElement? right = trailing ?? (shortcut == null ? null : (UIElement)new TextBlock
+        UIElement? right = trailing ?? (shortcut == null ? null : new TextBlock
         {
             Text = shortcut, FontFamily = Theme.Font, FontSize = 12, Foreground = Subtle,
             VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 0, 0)
