@@ -21,13 +21,13 @@ internal sealed class Pegged
     // The image's last saved time, taken when it was added.
     public DateTime Stamp { get; set; }
 
-    // True while the image is sliding down off the board on removal, then it is taken away.
+    // True while the image is sliding down off the line on removal, then it is taken away.
     public bool Falling { get; set; }
 
     public bool Hidden { get; set; }
     public bool IsVideo => Images.IsVideo(Path);
 
-    // True while it flies off the board, the short twirl away when a video starts playing.
+    // True while it flies off the line, the short twirl away when a video starts playing.
     public bool Flying { get; set; }
 
     public Pegged(string path, BitmapSource thumb)

@@ -129,19 +129,19 @@ internal sealed class Settings
     /// <summary>True when the Windows Print Screen key was taken over</summary>
     public bool UsePrintScreen { get; set; }
 
-    /// <summary>Snap zone at the screen edge is switched off</summary>
+    /// <summary>The hot edge at the top of the screen is switched off</summary>
     public bool HotEdgeOff { get; set; }
 
-    /// <summary>Seconds the pointer lingers at the edge before the gallery eases out</summary>
+    /// <summary>Seconds the pointer lingers at the edge before the line comes down</summary>
     public double RevealDelay { get; set; } = 0.25;
 
-    /// <summary>Seconds the pointer must stay away before a held-open gallery goes back in</summary>
+    /// <summary>Seconds the pointer must stay away before the line tucks away again</summary>
     public double RetractDelay { get; set; } = 0.5;
 
     /// <summary>Card size scale</summary>
     public double CardScale { get; set; } = 1.0;
 
-    /// <summary>Most items the gallery lists</summary>
+    /// <summary>Most cards the line hangs; 0 hangs as many as fit</summary>
     public int MaxItems { get; set; }
 
     public bool BreezeOff { get; set; }
